@@ -30,55 +30,55 @@ namespace FileGdbApiWrapper
             var result = string.Empty;
             switch (fieldType)
             {
-                case Esri.FileGDB.FieldType.fieldTypeBlob:
+                case Esri.FileGDB.FieldType.Blob:
                     result = "esriFieldTypeBlob";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeDate:
+                case Esri.FileGDB.FieldType.Date:
                     result = "esriFieldTypeDate";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeDouble:
+                case Esri.FileGDB.FieldType.Double:
                     result = "esriFieldTypeDouble";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeGUID:
+                case Esri.FileGDB.FieldType.GUID:
                     result = "esriFieldTypeGUID";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeGeometry:
+                case Esri.FileGDB.FieldType.Geometry:
                     result = "esriFieldTypeGeometry";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeGlobalID:
+                case Esri.FileGDB.FieldType.GlobalID:
                     result = "esriFieldTypeGlobalID";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeInteger:
+                case Esri.FileGDB.FieldType.Integer:
                     result = "esriFieldTypeInteger";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeOID:
+                case Esri.FileGDB.FieldType.OID:
                     result = "esriFieldTypeOID";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeRaster:
+                case Esri.FileGDB.FieldType.Raster:
                     result = "esriFieldTypeRaster";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeSingle:
+                case Esri.FileGDB.FieldType.Single:
                     result = "esriFieldTypeSingle";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeSmallInteger:
+                case Esri.FileGDB.FieldType.SmallInteger:
                     result = "esriFieldTypeSmallInteger";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeString:
+                case Esri.FileGDB.FieldType.String:
                     result = "esriFieldTypeString";
                     break;
 
-                case Esri.FileGDB.FieldType.fieldTypeXML:
+                case Esri.FileGDB.FieldType.XML:
                     result = "esriFieldTypeXML";
                     break;
 
