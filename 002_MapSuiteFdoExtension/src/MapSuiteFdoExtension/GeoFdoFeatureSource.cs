@@ -13,6 +13,7 @@ using OSGeo.FDO.Geometry;
 using OSGeo.FDO.Schema;
 using OSGeo.FDO.Geometry.Collection;
 using OSGeo.FDO.Common;
+using CommandType = OSGeo.FDO.Commands.CommandType;
 
 namespace MapSuiteFdoExtension
 {

@@ -266,7 +266,7 @@ namespace MapSuiteFdoExtension
                         int indexBs = x * colorSize + ((y + j) * bs);
                         for (int i = 0; i < dw; i += colorSize)
                         {
-                            if (((blob[indexBs + i] * 4) + 3) < colors.Length && indexBs + i > 0)
+                            if (((blob[indexBs + i] * 4) + 3) < colors.Length && indexBs + i >= 0)
                             {
                                 bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 2];
                                 bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 1];
