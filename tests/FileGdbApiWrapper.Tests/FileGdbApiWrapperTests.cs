@@ -88,11 +88,14 @@ namespace FileGdbApiWrapper.Tests
         }
 
         [Fact]
-        public void CreateTableRejectsAnUnsupportedTypeNameAndAnExistingGeodatabase()
+        public void CreatingAndReadingSchemasFailWhereTheyShould()
         {
             var path = NewGeodatabase();
             Assert.Throws<ArgumentException>(() => FileGdbApiWrapper.CreateTable(path, "bad", WellKnownType.Point, new[] { new FeatureSourceColumn("X", "decimal", 0) }));
             Assert.ThrowsAny<Exception>(() => FileGdbApiWrapper.CreateFileGeoDatabase(path));
+            Assert.Equal(WellKnownType.Invalid, new FileGdbApiWrapper(path, "missing").GetWellKnownType());
+            Assert.Null(new FileGdbApiWrapper(path, "missing").GetInternalProj4ProjectionParametersString());
+            Assert.ThrowsAny<Exception>(() => FileGdbApiWrapper.GetFieldNames(path, "missing"));
         }
 
         [Fact]
