@@ -83,7 +83,7 @@ namespace Esri.FileGDB
             var names = new List<string>();
             foreach (var file in Directory.GetFiles(path, "*" + TableFileExtension).OrderBy(f => f, StringComparer.Ordinal))
             {
-                var hasShape = new Table(file).FieldInformation.Types.Contains(FieldType.Geometry);
+                var hasShape = new Table(file).FieldInformation.NameOf(FieldType.Geometry) != null;
                 if (hasShape == (datasetType == "Feature Class"))
                 {
                     var fileName = Path.GetFileName(file);

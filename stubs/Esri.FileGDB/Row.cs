@@ -118,9 +118,9 @@ namespace Esri.FileGDB
 
         private string FieldName(FieldType type)
         {
-            var index = fieldInformation.Types.IndexOf(type);
-            if (index < 0) throw new Exception("The row has no " + type + " field.");
-            return fieldInformation.GetFieldName(index);
+            var name = fieldInformation.NameOf(type);
+            if (name == null) throw new Exception("The row has no " + type + " field.");
+            return name;
         }
 
         private void Check(string field)

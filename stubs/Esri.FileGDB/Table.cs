@@ -105,7 +105,11 @@ namespace Esri.FileGDB
             var rows = dataSet.Tables["Rows"].Select(whereClause ?? "").Select(r => ToRow(fields, r));
             if (envelope != null)
             {
-                rows = rows.Where(r => r.GetGeometry() != null && r.GetGeometry().GetExtent().Intersects(envelope));
+                rows = rows.Where(r =>
+                {
+                    var shape = r.GetGeometry();
+                    return shape != null && shape.GetExtent().Intersects(envelope);
+                });
             }
 
             return new RowCollection(rows);
@@ -142,7 +146,7 @@ namespace Esri.FileGDB
 
             dataSet.Tables["Rows"].Rows.Add(dataRow);
             Save(file, dataSet);
-            var oidName = fields.Names.FirstOrDefault(n => fields.GetFieldType(fields.IndexOf(n)) == FieldType.OID);
+            var oidName = fields.NameOf(FieldType.OID);
             if (oidName != null && row.FieldInformation.IndexOf(oidName) >= 0) row.Values[oidName] = oid;
         }
 
@@ -287,7 +291,7 @@ namespace Esri.FileGDB
         {
             var oid = row.GetOID();
             var fields = ReadFields(dataSet);
-            var oidName = fields.Names.First(n => fields.GetFieldType(fields.IndexOf(n)) == FieldType.OID);
+            var oidName = fields.NameOf(FieldType.OID);
             var dataRow = dataSet.Tables["Rows"].Rows.Cast<DataRow>().FirstOrDefault(r => (int)r[oidName] == oid);
             if (dataRow == null) throw new Exception("The row was not found: " + oid);
             return dataRow;
@@ -310,11 +314,6 @@ namespace Esri.FileGDB
             get { return names; }
         }
 
-        internal IList<FieldType> Types
-        {
-            get { return types; }
-        }
-
         public string GetFieldName(int fieldNumber)
         {
             return names[fieldNumber];
@@ -335,6 +334,12 @@ namespace Esri.FileGDB
             names.Add(name);
             types.Add(type);
             lengths.Add(length);
+        }
+
+        internal string NameOf(FieldType type)
+        {
+            var index = types.IndexOf(type);
+            return index < 0 ? null : names[index];
         }
 
         internal int IndexOf(string name)
