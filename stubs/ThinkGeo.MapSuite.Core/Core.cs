@@ -109,6 +109,10 @@ namespace ThinkGeo.MapSuite.Core
                     var multilineShape = new MultilineShape();
                     foreach (var line in multiline.Geometries) multilineShape.Lines.Add((LineShape)FromGeometry(line));
                     return multilineShape;
+                case MultiPolygon multipolygon:
+                    var multipolygonShape = new MultipolygonShape();
+                    foreach (var polygon in multipolygon.Geometries) multipolygonShape.Polygons.Add((PolygonShape)FromGeometry(polygon));
+                    return multipolygonShape;
                 default:
                     throw new NotSupportedException("The shape type is not supported: " + geometry.GeometryType);
             }
@@ -183,6 +187,16 @@ namespace ThinkGeo.MapSuite.Core
         }
 
         public Collection<LineShape> Lines { get; private set; }
+    }
+
+    public class MultipolygonShape : BaseShape
+    {
+        public MultipolygonShape()
+        {
+            Polygons = new Collection<PolygonShape>();
+        }
+
+        public Collection<PolygonShape> Polygons { get; private set; }
     }
 
     public class RectangleShape : BaseShape

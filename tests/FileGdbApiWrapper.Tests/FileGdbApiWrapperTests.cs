@@ -83,7 +83,7 @@ namespace FileGdbApiWrapper.Tests
             Assert.Equal(WellKnownType.Point, new FileGdbApiWrapper(path, "t_Point").GetWellKnownType());
             Assert.Equal(WellKnownType.Polygon, new FileGdbApiWrapper(path, "t_Polygon").GetWellKnownType());
             Assert.Equal(WellKnownType.Multipoint, new FileGdbApiWrapper(path, "t_Multipoint").GetWellKnownType());
-            Assert.Equal(WellKnownType.Invalid, new FileGdbApiWrapper(path, "t_Line").GetWellKnownType());
+            Assert.Equal(WellKnownType.Line, new FileGdbApiWrapper(path, "t_Line").GetWellKnownType());
             Assert.Equal("+proj=longlat +ellps=WGS84 +no_defs", new FileGdbApiWrapper(path, "t_Point").GetInternalProj4ProjectionParametersString());
         }
 
@@ -106,6 +106,13 @@ namespace FileGdbApiWrapper.Tests
             wrapper.AddColumnName(new FeatureSourceColumn("AREA", "double", 0));
             wrapper.DeleteColumnName("POP");
             Assert.Equal(new[] { "OBJECTID", "SHAPE", "NAME", "AREA" }, FileGdbApiWrapper.GetFieldNames(path, "points"));
+
+            // A temp copy left behind makes the edit fail with an error, and is removed so that the next edit works.
+            var temp = Path.Combine(Path.GetDirectoryName(path), "temp_" + Path.GetFileName(path));
+            Directory.CreateDirectory(temp);
+            File.Copy(Directory.GetFiles(path)[0], Path.Combine(temp, Path.GetFileName(Directory.GetFiles(path)[0])));
+            Assert.ThrowsAny<Exception>(() => wrapper.EditColumnName("NAME", new FeatureSourceColumn("LABEL", "string", 20)));
+            Assert.False(Directory.Exists(temp));
 
             wrapper.EditColumnName("NAME", new FeatureSourceColumn("LABEL", "string", 20));
             Assert.Equal(new[] { "OBJECTID", "SHAPE", "AREA", "LABEL" }, FileGdbApiWrapper.GetFieldNames(path, "points"));
@@ -179,14 +186,17 @@ namespace FileGdbApiWrapper.Tests
             feature.ColumnValues["NAME"] = "bee";
             wrapper.UpdateFeature("2", feature);
             Assert.Equal(new[] { "a", "bee", "c" }, wrapper.GetAllFeatures(Name).Select(f => f.ColumnValues["NAME"]));
+            var moved = ToFeature("POINT (7 8)");
+            moved.ColumnValues["NAME"] = "sea";
+            wrapper.UpdateFeature("3", moved);
+            Assert.Equal("sea 7 8", wrapper.GetFeaturesByIds(new[] { "3" }, Name).Select(f => f.ColumnValues["NAME"] + " " + Describe(f.GetShape())).Single());
 
             var result = new TransactionResult();
-            wrapper.ProcessDeleteBuffer(new Collection<string> { "1" }, result);
-            wrapper.ProcessDeleteBuffer(new Collection<string> { "x" }, result);
-            Assert.Equal(1, result.TotalSuccessCount);
+            wrapper.ProcessDeleteBuffer(new Collection<string> { "1", "x", "2" }, result);
+            Assert.Equal(2, result.TotalSuccessCount);
             Assert.Equal(1, result.TotalFailureCount);
             Assert.Equal(new[] { "x" }, result.FailureReasons.Keys);
-            Assert.Equal(new[] { "2", "3" }, wrapper.GetAllFeatures(Name).Select(f => f.Id));
+            Assert.Equal(new[] { "3" }, wrapper.GetAllFeatures(Name).Select(f => f.Id));
         }
 
         [Theory]
@@ -202,6 +212,16 @@ namespace FileGdbApiWrapper.Tests
             var back = wrapper.ConvertShapeBufferToFeature(wrapper.ConvertFeatureToShapeBuffer(feature));
             Assert.Equal(feature.GetWellKnownType(), back.GetWellKnownType());
             Assert.Equal(Describe(feature.GetShape()), Describe(back.GetShape()));
+        }
+
+        [Fact]
+        public void ConvertsAMultipolygonToAPolygonBufferOfAllItsRings()
+        {
+            var feature = ToFeature("MULTIPOLYGON (((0 0, 0 4, 4 4, 0 0)), ((10 10, 10 12, 12 12, 12 10, 10 10), (11 11, 11.5 11, 11 11.5, 11 11)))");
+            var buffer = (MultiPartShapeBuffer)new FileGdbApiWrapper("unused", "unused").ConvertFeatureToShapeBuffer(feature);
+            Assert.Equal(Esri.FileGDB.GeometryType.Polygon, buffer.geometryType);
+            Assert.Equal(new[] { 0, 4, 9 }, buffer.Parts);
+            Assert.Equal(new[] { 0d, 0, 12, 12 }, new[] { buffer.Points.Min(p => p.x), buffer.Points.Min(p => p.y), buffer.Points.Max(p => p.x), buffer.Points.Max(p => p.y) });
         }
 
         [Fact]

@@ -59,20 +59,20 @@ namespace FileGdbApiWrapper
 
         private static Table GetGeodatatable(string pathName, string tableName)
         {
-            var geodatabase = GetGeodatabase(pathName);
-            Dictionary<string, Table> geodatatables = null;
-            if (!geodatatableCaches.ContainsKey(geodatabase) || geodatatableCaches[geodatabase] == null)
-            {
-                geodatatables = new Dictionary<string, Table>();
-                geodatatableCaches[geodatabase] = geodatatables;
-            }
-            else
-            {
-                geodatatables = geodatatableCaches[geodatabase];
-            }
-            if (geodatatables.ContainsKey(tableName)) return geodatatables[tableName];
             lock (locker)
             {
+                var geodatabase = GetGeodatabase(pathName);
+                Dictionary<string, Table> geodatatables = null;
+                if (!geodatatableCaches.ContainsKey(geodatabase) || geodatatableCaches[geodatabase] == null)
+                {
+                    geodatatables = new Dictionary<string, Table>();
+                    geodatatableCaches[geodatabase] = geodatatables;
+                }
+                else
+                {
+                    geodatatables = geodatatableCaches[geodatabase];
+                }
+                if (geodatatables.ContainsKey(tableName)) return geodatatables[tableName];
                 var table = geodatabase.OpenTable(tableName);
                 geodatatables[tableName] = table;
                 return table;
@@ -150,11 +150,12 @@ namespace FileGdbApiWrapper
         {
             lock (locker)
             {
+                var tempPath = "temp_";
+                var dbName = System.IO.Path.GetFileName(pathName);
+                var newPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pathName), tempPath + dbName);
+                Geodatabase newDatabase = null;
                 try
                 {
-                    var tempPath = "temp_";
-                    var dbName = System.IO.Path.GetFileName(pathName);
-                    var newPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pathName), tempPath + dbName);
                     System.IO.Directory.CreateDirectory(newPath);
                     var tempdb = new System.IO.DirectoryInfo(pathName);
                     foreach (var fileInfo in tempdb.GetFiles())
@@ -162,7 +163,7 @@ namespace FileGdbApiWrapper
                         System.IO.File.Copy(fileInfo.FullName, System.IO.Path.Combine(newPath, fileInfo.Name));
                     }
 
-                    var newDatabase = Geodatabase.Open(newPath);
+                    newDatabase = Geodatabase.Open(newPath);
                     var sourceTable = newDatabase.OpenTable(tableName);
                     var table = GetGeodatatable();
                     table.DeleteField(oldColumnName);
@@ -187,12 +188,11 @@ namespace FileGdbApiWrapper
 
                     table.LoadOnlyMode(false);
                     table.FreeWriteLock();
-                    newDatabase.Close();
-                    System.IO.Directory.Delete(newPath, true);
                 }
-                catch
+                finally
                 {
-
+                    if (newDatabase != null) newDatabase.Close();
+                    System.IO.Directory.Delete(newPath, true);
                 }
             }
         }
@@ -207,7 +207,7 @@ namespace FileGdbApiWrapper
                 {
                     xmlShapeType = geodatabase.GetDatasetDefinition(@"\" + tableName, "Feature Class");
                 }
-                var temp = System.Xml.Linq.XElement.Parse(xmlShapeType).Element("ShapeType").Value.Replace("esriGeometry", string.Empty);
+                var temp = System.Xml.Linq.XElement.Parse(xmlShapeType).Element("ShapeType").Value.Replace("esriGeometry", string.Empty).Replace("Polyline", "Line");
                 var shapeType = (ThinkGeo.MapSuite.Core.WellKnownType)Enum.Parse(typeof(ThinkGeo.MapSuite.Core.WellKnownType), temp);
                 return shapeType;
             }
@@ -462,8 +462,11 @@ namespace FileGdbApiWrapper
 
         public int ExecuteNonQuery(string sqlStatement)
         {
-            var database = GetGeodatabase();
-            return database.ExecuteSQL(sqlStatement).Count();
+            lock (locker)
+            {
+                var database = GetGeodatabase();
+                return database.ExecuteSQL(sqlStatement).Count();
+            }
         }
 
         public System.Data.DataTable ExecuteQuery(string sqlStatement)
@@ -725,26 +728,29 @@ namespace FileGdbApiWrapper
 
         public void ProcessDeleteBuffer(Collection<string> deleteBuffer, ThinkGeo.MapSuite.Core.TransactionResult result)
         {
-            try
-            {
-                if (deleteBuffer.Count == 0) return;
+            if (deleteBuffer.Count == 0) return;
 
-                string where = featureIdColumn + "=" + deleteBuffer[0];
-                lock (locker)
+            foreach (var id in deleteBuffer)
+            {
+                try
                 {
-                    Table table = GetGeodatatable();
-                    var deleteResult = table.Search("*", where, RowInstance.Recycle);
-                    foreach (var item in deleteResult)
+                    string where = featureIdColumn + "=" + id;
+                    lock (locker)
                     {
-                        table.Delete(item);
-                        result.TotalSuccessCount++;
+                        Table table = GetGeodatatable();
+                        var deleteResult = table.Search("*", where, RowInstance.Recycle);
+                        foreach (var item in deleteResult)
+                        {
+                            table.Delete(item);
+                            result.TotalSuccessCount++;
+                        }
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                result.FailureReasons.Add(deleteBuffer[0], e.Message);
-                result.TotalFailureCount++;
+                catch (Exception e)
+                {
+                    result.FailureReasons.Add(id, e.Message);
+                    result.TotalFailureCount++;
+                }
             }
         }
 
@@ -758,6 +764,8 @@ namespace FileGdbApiWrapper
                 rowCollection = table.Search("*", where, RowInstance.Unique);
                 foreach (var item in rowCollection)
                 {
+                    var shapeBuffer = ConvertFeatureToShapeBuffer(feature);
+                    if (shapeBuffer != null) item.SetGeometry(shapeBuffer);
                     InsertColumnValues(feature.ColumnValues, item);
                     table.Update(item);
                 }
@@ -1070,6 +1078,29 @@ namespace FileGdbApiWrapper
                     }
 
                     break;
+                case ThinkGeo.MapSuite.Core.WellKnownType.Multipolygon:
+                    {
+                        var multipolygon = (ThinkGeo.MapSuite.Core.MultipolygonShape)feature.GetShape();
+                        var multipolygonBuffer = new MultiPartShapeBuffer();
+                        var points = new List<Point>();
+                        var parts = new List<int>();
+                        foreach (var polygon in multipolygon.Polygons)
+                        {
+                            foreach (var ring in new[] { polygon.OuterRing }.Concat(polygon.InnerRings))
+                            {
+                                parts.Add(points.Count);
+                                points.AddRange(ConvertVerticesToPoints(ring.Vertices));
+                            }
+                        }
+
+                        multipolygonBuffer.Setup(ShapeType.Polygon, parts.Count, points.Count);
+                        multipolygonBuffer.Parts = parts.ToArray();
+                        multipolygonBuffer.Points = points.ToArray();
+                        multipolygonBuffer.CalculateExtent();
+                        buffer = multipolygonBuffer;
+                    }
+
+                    break;
             }
 
             return buffer;
@@ -1136,25 +1167,25 @@ namespace FileGdbApiWrapper
 
         public static void DisposeGeodatatable(string path, string tableName)
         {
-            if (geodatabaseCaches.ContainsKey(path))
+            lock (locker)
             {
-                var geodatabase = geodatabaseCaches[path];
-                if (geodatatableCaches.ContainsKey(geodatabase))
+                if (geodatabaseCaches.ContainsKey(path))
                 {
-                    var geodatatables = geodatatableCaches[geodatabase];
-                    if (geodatatables.ContainsKey(tableName))
+                    var geodatabase = geodatabaseCaches[path];
+                    if (geodatatableCaches.ContainsKey(geodatabase))
                     {
-                        lock (locker)
+                        var geodatatables = geodatatableCaches[geodatabase];
+                        if (geodatatables.ContainsKey(tableName))
                         {
                             var oldGeodatatable = geodatatables[tableName];
                             geodatatables.Remove(tableName);
                             oldGeodatatable.Close();
                         }
-                    }
 
-                    if (geodatatables.Count == 0)
-                    {
-                        DisposeGeodatabase(path);
+                        if (geodatatables.Count == 0)
+                        {
+                            DisposeGeodatabase(path);
+                        }
                     }
                 }
             }
