@@ -95,6 +95,8 @@ namespace OSGeo.FDO.Commands.Feature
     {
         bool ReadNext();
 
+        bool IsNull(string name);
+
         ClassDefinition GetClassDefinition();
 
         byte[] GetGeometry(string name);
@@ -200,6 +202,11 @@ namespace OSGeo.FDO.Commands.Feature
             return classDefinition;
         }
 
+        public bool IsNull(string name)
+        {
+            return Get(name, false) == null;
+        }
+
         public byte[] GetGeometry(string name) { return (byte[])Get(name); }
         public IRaster GetRaster(string name) { return (IRaster)Get(name); }
         public bool GetBoolean(string name) { return Convert.ToBoolean(Get(name)); }
@@ -216,12 +223,12 @@ namespace OSGeo.FDO.Commands.Feature
         {
         }
 
-        private object Get(string name)
+        private object Get(string name, bool notNull = true)
         {
             if (index < 0 || index >= features.Count) throw new InvalidOperationException("The reader is not on a feature.");
             object value;
             if (!features[index].TryGetValue(name, out value)) throw new ArgumentException("Unknown property: " + name);
-            if (value == null) throw new InvalidOperationException("The value of " + name + " is null.");
+            if (value == null && notNull) throw new InvalidOperationException("The value of " + name + " is null.");
             return value;
         }
     }

@@ -99,7 +99,7 @@ namespace OSGeo.FDO.Raster
                 Marshal.Copy(data.Scan0, raw, 0, raw.Length);
                 bitmap.UnlockBits(data);
 
-                // Pixel bytes in stream order: Classified the index, RGB as R, G, B, RGBA as A, R, G, B.
+                // Pixel bytes in stream order: Classified the index, RGB as R, G, B, RGBA as R, G, B, A.
                 pixels = new byte[width * height * size];
                 for (var y = 0; y < height; y++)
                 {
@@ -109,7 +109,7 @@ namespace OSGeo.FDO.Raster
                         var target = (y * width + x) * size;
                         if (size == 1) pixels[target] = raw[source];
                         if (size == 3) { pixels[target] = raw[source + 2]; pixels[target + 1] = raw[source + 1]; pixels[target + 2] = raw[source]; }
-                        if (size == 4) { pixels[target] = raw[source + 3]; pixels[target + 1] = raw[source + 2]; pixels[target + 2] = raw[source + 1]; pixels[target + 3] = raw[source]; }
+                        if (size == 4) { pixels[target] = raw[source + 2]; pixels[target + 1] = raw[source + 1]; pixels[target + 2] = raw[source]; pixels[target + 3] = raw[source + 3]; }
                     }
                 }
             }

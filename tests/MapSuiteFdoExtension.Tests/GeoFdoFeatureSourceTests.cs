@@ -109,6 +109,19 @@ namespace MapSuiteFdoExtension.Tests
         }
 
         [Fact]
+        public void GetFeaturesGivesAnEmptyValueForANullAttributeOrId()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "fdotest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var features = new[] { 5, (int?)null }.Select(pop => (IFeature)new Feature(new WKTReader().Read("POINT (1 1)"), new AttributesTable { { "NAME", "n" }, { "POP", pop } }));
+            Shapefile.WriteAllFeatures(features, Path.Combine(folder, "nulls.shp"));
+            var source = new GeoFdoFeatureSource();
+            source.Open("OSGeo.SHP", "DefaultFileLocation=" + folder, "POP", "Default", "nulls", null);
+            var table = source.GetFeatures(null, new[] { "POP" });
+            Assert.Equal(new[] { "5:5", ":" }, table.Rows.Cast<DataRow>().Select(r => r["FeatureIdAsProperty"] + ":" + r["POP"]));
+        }
+
+        [Fact]
         public void GetFeaturesWithoutAnIdColumnGivesNewIdsAndBeforeOpenThrows()
         {
             var source = new GeoFdoFeatureSource();

@@ -71,6 +71,11 @@ namespace MapSuiteFdoExtension.Tests
             Assert.Equal(new double[] { 100, 200, 132, 168 }, source.GetBoundingBox());
             Assert.Equal(64, source.GetImageWidth());
             Assert.Equal(64, source.GetImageHeight());
+
+            // A class name without a schema name is looked up in the first schema and kept.
+            var byClass = new GeoFdoRasterSource();
+            byClass.Open("OSGeo.Gdal.3.2", "DefaultRasterFileLocation=" + WriteImage(PixelFormat.Format24bppRgb, true), null, "default", null);
+            Assert.Equal(new double[] { 100, 200, 132, 168 }, byClass.GetBoundingBox());
         }
 
         [Fact]
@@ -105,6 +110,21 @@ namespace MapSuiteFdoExtension.Tests
                 {
                     Assert.Equal(Expected(format, 40 + p.X, 40 + p.Y), window.GetPixel(p.X, p.Y));
                 }
+            }
+
+            // Windows reaching past the left and top edge, and past the right edge of an image as wide as the view:
+            // the part outside the image stays transparent.
+            using (var corner = source.GetScaledBitmap(4, 4, 16, 16, 16, 16))
+            {
+                Assert.Equal(Color.FromArgb(0, 0, 0, 0), corner.GetPixel(3, 10));
+                Assert.Equal(Expected(format, 0, 0), corner.GetPixel(4, 4));
+                Assert.Equal(Expected(format, 11, 6), corner.GetPixel(15, 10));
+            }
+
+            using (var right = source.GetScaledBitmap(40, 32, 64, 64, 64, 64))
+            {
+                Assert.Equal(Expected(format, 8, 63), right.GetPixel(0, 63));
+                Assert.Equal(Color.FromArgb(0, 0, 0, 0), right.GetPixel(60, 63));
             }
         }
 

@@ -385,6 +385,8 @@ namespace MapSuiteFdoExtension
         private string GetValue(IFeatureReader reader, string columnName, DataType dataType)
         {
             string value = string.Empty;
+            if (reader.IsNull(columnName))
+                return value;
             switch (dataType)
             {
                 case DataType.DataType_Boolean:

@@ -89,12 +89,12 @@ namespace MapSuiteFdoExtension
                 FeatureSchemaCollection schemas = describeSchemaCmd.Execute();
                 if (featureSchemaName != null && !schemas.Contains(featureSchemaName))
                     throw new ArgumentException("Can not find the specify feature schema name.", "FeatureSchemaName");
-                if (featureClassName != null && !schemas[featureSchemaName].Classes.Contains(featureClassName))
+                if (featureClassName != null && featureSchemaName != null && !schemas[featureSchemaName].Classes.Contains(featureClassName))
                     throw new ArgumentException("Can not find the specify feature class name.", "FeatureClassName");
                 if (featureSchemaName == null)
                 {
                     featureSchemaName = schemas[0].Name;
-                    featureClassName = schemas[0].Classes[0].Name;
+                    featureClassName = featureClassName ?? schemas[0].Classes[0].Name;
                 }
                 if (featureClassName == null)
                 {
@@ -116,28 +116,36 @@ namespace MapSuiteFdoExtension
             ISelect selectCmd = (ISelect)fdoConnection.CreateCommand(CommandType.CommandType_Select);
             selectCmd.SetFeatureClassName(featureClassName);
             IFeatureReader featureReader = selectCmd.Execute();
-            if (featureReader.ReadNext())
+            try
             {
-                IRaster raster = featureReader.GetRaster(rasterColumnName);
-                byte[] bs = raster.Bounds;
-                double x1 = 0;
-                double y1 = 0;
-                double xMin = Double.MaxValue;
-                double yMin = Double.MaxValue;
-                double xMax = Double.MinValue;
-                double yMax = Double.MinValue;
-                for (int i = 0; i < 5; i++)
+                if (featureReader.ReadNext())
                 {
-                    x1 = BitConverter.ToDouble(bs, 16 + i * 16);
-                    y1 = BitConverter.ToDouble(bs, 16 + i * 16 + 8);
-                    xMin = Math.Min(x1, xMin);
-                    yMin = Math.Min(y1, yMin);
-                    xMax = Math.Max(x1, xMax);
-                    yMax = Math.Max(y1, yMax);
+                    IRaster raster = featureReader.GetRaster(rasterColumnName);
+                    byte[] bs = raster.Bounds;
+                    double x1 = 0;
+                    double y1 = 0;
+                    double xMin = Double.MaxValue;
+                    double yMin = Double.MaxValue;
+                    double xMax = Double.MinValue;
+                    double yMax = Double.MinValue;
+                    for (int i = 0; i < 5; i++)
+                    {
+                        x1 = BitConverter.ToDouble(bs, 16 + i * 16);
+                        y1 = BitConverter.ToDouble(bs, 16 + i * 16 + 8);
+                        xMin = Math.Min(x1, xMin);
+                        yMin = Math.Min(y1, yMin);
+                        xMax = Math.Max(x1, xMax);
+                        yMax = Math.Max(y1, yMax);
+                    }
+                    boundings = new double[] { xMin, yMax, xMax, yMin };
+                    imageWidth = raster.ImageXSize;
+                    imageHeight = raster.ImageYSize;
                 }
-                boundings = new double[] { xMin, yMax, xMax, yMin };
-                imageWidth = raster.ImageXSize;
-                imageHeight = raster.ImageYSize;
+            }
+            finally
+            {
+                featureReader.Dispose();
+                selectCmd.Dispose();
             }
 
             this.providerName = providerName;
@@ -177,144 +185,156 @@ namespace MapSuiteFdoExtension
             //执行命令并且绘图
             IFeatureReader featureReader = selectCmd.Execute();
 
-            if (featureReader.ReadNext())
+            try
             {
-                int originalWidth = GetImageWidth();
-                int originalHeight = GetImageHeight();
+                if (featureReader.ReadNext())
+                {
+                    int originalWidth = GetImageWidth();
+                    int originalHeight = GetImageHeight();
 
-                double xRatioForLevel = (double)returningWidth / (double)overlapWidth;
-                double yRatioForLevel = (double)returningHeight / (double)overlapHeight;
+                    double xRatioForLevel = (double)returningWidth / (double)overlapWidth;
+                    double yRatioForLevel = (double)returningHeight / (double)overlapHeight;
 
-                IRaster raster = featureReader.GetRaster(rasterColumnName);
-                int XSize = (int)Math.Round(originalWidth * xRatioForLevel);
-                int YSize = (int)Math.Round(originalHeight * yRatioForLevel);
-                raster.ImageXSize = XSize;
-                raster.ImageYSize = YSize;
+                    IRaster raster = featureReader.GetRaster(rasterColumnName);
+                    int XSize = (int)Math.Round(originalWidth * xRatioForLevel);
+                    int YSize = (int)Math.Round(originalHeight * yRatioForLevel);
+                    raster.ImageXSize = XSize;
+                    raster.ImageYSize = YSize;
 
-                int x = (int)Math.Round(centerX * xRatioForLevel - returningWidth * 0.5);
-                int y = (int)Math.Round(centerY * yRatioForLevel - returningHeight * 0.5);
+                    int x = (int)Math.Round(centerX * xRatioForLevel - returningWidth * 0.5);
+                    int y = (int)Math.Round(centerY * yRatioForLevel - returningHeight * 0.5);
 
-                int offsetBytesX = 0;
-                int tileIndexX = 0;
-                int tileWidth = 0;
-                int offsetBytesY = 0;
-                int tileIndexY = 0;
-                int tileHeight = 0;
+                    int offsetBytesX = 0;
+                    int tileIndexX = 0;
+                    int tileWidth = 0;
+                    int offsetBytesY = 0;
+                    int tileIndexY = 0;
+                    int tileHeight = 0;
 
-                GetTileInfo(x, returningWidth, XSize, out offsetBytesX, out tileIndexX, out tileWidth);
-                GetTileInfo(y, returningHeight, YSize, out offsetBytesY, out tileIndexY, out tileHeight);
+                    GetTileInfo(x, returningWidth, XSize, out offsetBytesX, out tileIndexX, out tileWidth);
+                    GetTileInfo(y, returningHeight, YSize, out offsetBytesY, out tileIndexY, out tileHeight);
               
-                raster.DataModel.TileSizeX = tileWidth;
-                raster.DataModel.TileSizeY = tileHeight;
+                    raster.DataModel.TileSizeX = tileWidth;
+                    raster.DataModel.TileSizeY = tileHeight;
 
-                x = offsetBytesX;
-                y = offsetBytesY;
+                    x = offsetBytesX;
+                    y = offsetBytesY;
 
-                int colorSize = raster.DataModel.BitsPerPixel / 8;
-                byte[] blob = new byte[tileWidth * tileHeight * colorSize];
-                IoByteStreamReader reader = (IoByteStreamReader)raster.StreamReader;
-                int tilesInXDirection = ((XSize - 1) / tileWidth) + 1;
-                int rasterTileIndex = tileIndexX + (tileIndexY * tilesInXDirection);
-                long loc = (long)rasterTileIndex * (long)tileWidth * (long)tileHeight * (long)colorSize;
-                while (loc > 0)
-                {
-                    if (loc > Int32.MaxValue)
+                    int colorSize = raster.DataModel.BitsPerPixel / 8;
+                    byte[] blob = new byte[tileWidth * tileHeight * colorSize];
+                    IoByteStreamReader reader = (IoByteStreamReader)raster.StreamReader;
+                    int tilesInXDirection = ((XSize - 1) / tileWidth) + 1;
+                    int rasterTileIndex = tileIndexX + (tileIndexY * tilesInXDirection);
+                    long loc = (long)rasterTileIndex * (long)tileWidth * (long)tileHeight * (long)colorSize;
+                    while (loc > 0)
                     {
-                        reader.Skip(Int32.MaxValue);
-                        loc -= Int32.MaxValue;
-                    }
-                    else
-                    {
-                        reader.Skip((int)loc);
-                        loc = 0;
-                    }
-                }
-                reader.ReadNext(blob, 0, blob.Length);
-                int imageIndex = 0;
-
-                int bs = tileWidth * colorSize;
-                int dw = returningWidth * colorSize;
-
-                Rectangle rectangle = new Rectangle(0, 0, returningWidth, returningHeight);                            
-                BitmapData data = bitmap.LockBits(rectangle, ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                int pad = data.Stride;
-                byte[] bitmapBlob = new byte[pad * returningHeight];
-                if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_RGB)
-                {
-                    for (int j = 0; j < returningHeight; j++)
-                    {
-                        int indexBitmap = imageIndex;
-                        int indexBs = x * colorSize + ((y + j) * bs);
-                        for (int i = 0; i < dw; i += colorSize)
+                        if (loc > Int32.MaxValue)
                         {
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
-                            bitmapBlob[indexBitmap++] = blob[indexBs  + i];
-                            bitmapBlob[indexBitmap++] = 255;
-
+                            reader.Skip(Int32.MaxValue);
+                            loc -= Int32.MaxValue;
                         }
-                        imageIndex += pad;
-                    }
-                }
-                else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_Classified)
-                {
-                    BLOBValue palette = (BLOBValue)raster.GetAuxiliaryProperties().get_Property("Palette");
-                    byte[] colors = palette.Data;
-                    for (int j = 0; j < returningHeight; j++)
-                    {
-                        int indexBitmap = imageIndex;
-                        int indexBs = x * colorSize + ((y + j) * bs);
-                        for (int i = 0; i < dw; i += colorSize)
+                        else
                         {
-                            if (((blob[indexBs + i] * 4) + 3) < colors.Length && indexBs + i >= 0)
+                            reader.Skip((int)loc);
+                            loc = 0;
+                        }
+                    }
+                    reader.ReadNext(blob, 0, blob.Length);
+                    int imageIndex = 0;
+
+                    int bs = tileWidth * colorSize;
+                    int dw = returningWidth * colorSize;
+
+                    Rectangle rectangle = new Rectangle(0, 0, returningWidth, returningHeight);                            
+                    BitmapData data = bitmap.LockBits(rectangle, ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    int pad = data.Stride;
+                    byte[] bitmapBlob = new byte[pad * returningHeight];
+                    if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_RGB)
+                    {
+                        for (int j = 0; j < returningHeight; j++)
+                        {
+                            int indexBitmap = imageIndex;
+                            int indexBs = x * colorSize + ((y + j) * bs);
+                            for (int i = 0; i < dw; i += colorSize)
                             {
-                                bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 2];
-                                bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 1];
-                                bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4];
-                                bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 3];
+                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
+                                bitmapBlob[indexBitmap++] = blob[indexBs  + i];
+                                bitmapBlob[indexBitmap++] = 255;
+
                             }
+                            imageIndex += pad;
                         }
-                        imageIndex += pad;
                     }
-                }
-                else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_RGBA)
-                {
-                    for (int j = 0; j < returningHeight; j++)
+                    else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_Classified)
                     {
-                        int indexBitmap = imageIndex;
-                        int indexBs = x * colorSize + ((y + j) * bs);
-                        for (int i = 0; i < dw; i += colorSize)
+                        BLOBValue palette = (BLOBValue)raster.GetAuxiliaryProperties().get_Property("Palette");
+                        byte[] colors = palette.Data;
+                        for (int j = 0; j < returningHeight; j++)
                         {
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i + 3];
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i];
+                            int indexBitmap = imageIndex;
+                            int indexBs = x * colorSize + ((y + j) * bs);
+                            for (int i = 0; i < dw; i += colorSize)
+                            {
+                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                if (((blob[indexBs + i] * 4) + 3) < colors.Length && indexBs + i >= 0)
+                                {
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 2];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 1];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 3];
+                                }
+                            }
+                            imageIndex += pad;
                         }
-                        imageIndex += pad;
                     }
-                }
-                else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_GrayscaleGreenBandOnly)
-                {
-                    for (int j = 0; j < returningHeight; j++)
+                    else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_RGBA)
                     {
-                        int indexBitmap = imageIndex;
-                        int indexBs = x * colorSize + ((y + j) * bs);
-                        for (int i = 0; i < dw; i += colorSize)
+                        for (int j = 0; j < returningHeight; j++)
                         {
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i];
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i];
-                            bitmapBlob[indexBitmap++] = blob[indexBs + i];
-                            bitmapBlob[indexBitmap++] = 255;
+                            int indexBitmap = imageIndex;
+                            int indexBs = x * colorSize + ((y + j) * bs);
+                            for (int i = 0; i < dw; i += colorSize)
+                            {
+                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 3];
+                            }
+                            imageIndex += pad;
                         }
-                        imageIndex += pad;
                     }
+                    else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_GrayscaleGreenBandOnly)
+                    {
+                        for (int j = 0; j < returningHeight; j++)
+                        {
+                            int indexBitmap = imageIndex;
+                            int indexBs = x * colorSize + ((y + j) * bs);
+                            for (int i = 0; i < dw; i += colorSize)
+                            {
+                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
+                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
+                                bitmapBlob[indexBitmap++] = 255;
+                            }
+                            imageIndex += pad;
+                        }
+                    }
+                    Marshal.Copy(bitmapBlob, 0, data.Scan0, bitmapBlob.Length);
+                    bitmap.UnlockBits(data);
                 }
-                Marshal.Copy(bitmapBlob, 0, data.Scan0, bitmapBlob.Length);
-                bitmap.UnlockBits(data);
+                else
+                {
+                    throw new Exception("Can not read the image file.");
+                }
             }
-            else
+            finally
             {
-                throw new Exception("Can not read the image file.");
+                featureReader.Dispose();
+                selectCmd.Dispose();
             }
             return bitmap;
         }
@@ -350,13 +370,13 @@ namespace MapSuiteFdoExtension
                 tileWidth = totalWidth;
                 return;
             }
-            int startLog = partStartPosition == 0 ? 0 : (int)Math.Floor(Math.Log(partStartPosition) / Math.Log(2));
+            int startLog = partStartPosition <= 0 ? 0 : (int)Math.Floor(Math.Log(partStartPosition) / Math.Log(2));
             int endLog = (int)Math.Ceiling(Math.Log(partWidth) / Math.Log(2));
             if (endLog > startLog)
             {
                 offset = partStartPosition;
                 tileNumber = 0;
-                tileWidth = partStartPosition + partWidth;
+                tileWidth = Math.Max(partStartPosition + partWidth, 1);
                 return;
             }
             int start = (int)Math.Pow(2, endLog - 1);
