@@ -129,11 +129,17 @@ namespace MapSuiteFdoExtension.Tests
         }
 
         [Fact]
-        public void AReturningSizeOfZeroGivesAOnePixelBitmap()
+        public void AReturningSizeOfZeroGivesAOnePixelBitmapAndASizeOfOneItsPixel()
         {
-            using (var bitmap = Open(WriteImage(PixelFormat.Format24bppRgb, false)).GetScaledBitmap(32, 32, 64, 64, 0, 10))
+            var source = Open(WriteImage(PixelFormat.Format24bppRgb, false));
+            using (var bitmap = source.GetScaledBitmap(32, 32, 64, 64, 0, 10))
             {
                 Assert.Equal(new Size(1, 1), bitmap.Size);
+            }
+
+            using (var pixel = source.GetScaledBitmap(31.5, 31.5, 1, 1, 1, 1))
+            {
+                Assert.Equal(Expected(PixelFormat.Format24bppRgb, 31, 31), pixel.GetPixel(0, 0));
             }
         }
     }

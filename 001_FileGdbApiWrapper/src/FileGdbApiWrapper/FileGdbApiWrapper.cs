@@ -304,31 +304,37 @@ namespace FileGdbApiWrapper
 
         public ThinkGeo.MapSuite.Core.RectangleShape GetBoundingBox()
         {
-            var boungdingBox = new ThinkGeo.MapSuite.Core.RectangleShape(0, 0, 0, 0);
-            Table table = GetGeodatatable();
-            if (!(double.IsNaN(table.Extent.xMin) || double.IsNaN(table.Extent.xMax) || double.IsNaN(table.Extent.yMin) || double.IsNaN(table.Extent.yMax)))
+            lock (locker)
             {
-                boungdingBox = new ThinkGeo.MapSuite.Core.RectangleShape(table.Extent.xMin, table.Extent.yMax, table.Extent.xMax, table.Extent.yMin);
-            }
+                var boungdingBox = new ThinkGeo.MapSuite.Core.RectangleShape(0, 0, 0, 0);
+                Table table = GetGeodatatable();
+                if (!(double.IsNaN(table.Extent.xMin) || double.IsNaN(table.Extent.xMax) || double.IsNaN(table.Extent.yMin) || double.IsNaN(table.Extent.yMax)))
+                {
+                    boungdingBox = new ThinkGeo.MapSuite.Core.RectangleShape(table.Extent.xMin, table.Extent.yMax, table.Extent.xMax, table.Extent.yMin);
+                }
 
-            return boungdingBox;
+                return boungdingBox;
+            }
         }
 
         public Collection<ThinkGeo.MapSuite.Core.FeatureSourceColumn> GetColumns()
         {
-            Table table = GetGeodatatable();
-
-            var columnNames = new Collection<ThinkGeo.MapSuite.Core.FeatureSourceColumn>();
-            for (int i = 0; i < table.FieldInformation.Count; i++)
+            lock (locker)
             {
-                string columnName = table.FieldInformation.GetFieldName(i);
-                FieldType esriFieldType = table.FieldInformation.GetFieldType(i);
-                int maxLength = table.FieldInformation.GetFieldLength(i);
-                columnNames.Add(new ThinkGeo.MapSuite.Core.FeatureSourceColumn(columnName, esriFieldType.ToString(), maxLength));
-            }
+                Table table = GetGeodatatable();
 
-            featureSourceColumns = columnNames;
-            return columnNames;
+                var columnNames = new Collection<ThinkGeo.MapSuite.Core.FeatureSourceColumn>();
+                for (int i = 0; i < table.FieldInformation.Count; i++)
+                {
+                    string columnName = table.FieldInformation.GetFieldName(i);
+                    FieldType esriFieldType = table.FieldInformation.GetFieldType(i);
+                    int maxLength = table.FieldInformation.GetFieldLength(i);
+                    columnNames.Add(new ThinkGeo.MapSuite.Core.FeatureSourceColumn(columnName, esriFieldType.ToString(), maxLength));
+                }
+
+                featureSourceColumns = columnNames;
+                return columnNames;
+            }
         }
 
         public Collection<ThinkGeo.MapSuite.Core.Feature> GetAllFeatures(IEnumerable<string> returningColumnNames, int startIndex, int takeCount)

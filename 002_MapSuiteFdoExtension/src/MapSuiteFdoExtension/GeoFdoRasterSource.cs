@@ -379,7 +379,7 @@ namespace MapSuiteFdoExtension
                 tileWidth = Math.Max(partStartPosition + partWidth, 1);
                 return;
             }
-            int start = (int)Math.Pow(2, endLog - 1);
+            int start = (int)Math.Ceiling(Math.Pow(2, endLog - 1));
             int b = (int)Math.Pow(2, endLog);
             for (int i = 0; true; i++)
             {
