@@ -257,7 +257,7 @@ namespace MapSuiteFdoExtension
                             int indexBs = x * colorSize + ((y + j) * bs);
                             for (int i = 0; i < dw; i += colorSize)
                             {
-                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
                                 bitmapBlob[indexBitmap++] = blob[indexBs  + i];
@@ -277,8 +277,8 @@ namespace MapSuiteFdoExtension
                             int indexBs = x * colorSize + ((y + j) * bs);
                             for (int i = 0; i < dw; i += colorSize)
                             {
-                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
-                                if (((blob[indexBs + i] * 4) + 3) < colors.Length && indexBs + i >= 0)
+                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
+                                if (((blob[indexBs + i] * 4) + 3) < colors.Length)
                                 {
                                     bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 2];
                                     bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 1];
@@ -297,7 +297,7 @@ namespace MapSuiteFdoExtension
                             int indexBs = x * colorSize + ((y + j) * bs);
                             for (int i = 0; i < dw; i += colorSize)
                             {
-                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i];
@@ -314,7 +314,7 @@ namespace MapSuiteFdoExtension
                             int indexBs = x * colorSize + ((y + j) * bs);
                             for (int i = 0; i < dw; i += colorSize)
                             {
-                                if (y + j < 0 || y + j >= tileHeight || x * colorSize + i < 0 || x * colorSize + i >= bs) { indexBitmap += 4; continue; }
+                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i];
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i];
                                 bitmapBlob[indexBitmap++] = blob[indexBs + i];
@@ -356,6 +356,14 @@ namespace MapSuiteFdoExtension
                 default:
                     return 4;
             }
+        }
+
+        /// <summary>
+        /// 瓦片中的位置(行内字节位置, 行号)是否在瓦片之外
+        /// </summary>
+        private static bool IsOutsideTile(int rowByte, int row, int rowBytes, int tileHeight)
+        {
+            return row < 0 || row >= tileHeight || rowByte < 0 || rowByte >= rowBytes;
         }
 
         private void GetTileInfo(int partStartPosition, int partWidth, int totalWidth, out int offset, out int tileNumber, out int tileWidth)
