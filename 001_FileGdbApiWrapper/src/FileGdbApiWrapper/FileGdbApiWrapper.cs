@@ -763,6 +763,7 @@ namespace FileGdbApiWrapper
         public void UpdateFeature(string id, ThinkGeo.MapSuite.Core.Feature feature)
         {
             string where = featureIdColumn + " = " + id;
+            var shapeBuffer = ConvertFeatureToShapeBuffer(feature);
             lock (locker)
             {
                 Table table = GetGeodatatable();
@@ -770,7 +771,6 @@ namespace FileGdbApiWrapper
                 rowCollection = table.Search("*", where, RowInstance.Unique);
                 foreach (var item in rowCollection)
                 {
-                    var shapeBuffer = ConvertFeatureToShapeBuffer(feature);
                     if (shapeBuffer != null) item.SetGeometry(shapeBuffer);
                     InsertColumnValues(feature.ColumnValues, item);
                     table.Update(item);
