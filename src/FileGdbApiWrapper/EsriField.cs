@@ -89,7 +89,7 @@ namespace FileGdbApiWrapper
 
         public override string ToString()
         {
-            var writer = new StringBuilder();;
+            var writer = new StringBuilder();
 
             writer.Append("<esri:Field xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:xs='http://www.w3.org/2001/XMLSchema' xmlns:esri='http://www.esri.com/schemas/ArcGIS/10.1' xsi:type='esri:Field'>");
             writer.Append(string.Format("<Name>{0}</Name>", name));

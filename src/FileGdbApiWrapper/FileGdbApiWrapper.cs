@@ -90,14 +90,14 @@ namespace FileGdbApiWrapper
             {
                 var geodatabase = GetGeodatabase(fileGeoDatabasePathName);
                 var shapeType = GetShapeTypeFromWellKnownType(wellKnownType);
-                var xmlTamplate = Templates.XmlTemplate.Replace("%Name%", tableName).Replace("%ShapeType%", shapeType);
-                var table = geodatabase.CreateTable(xmlTamplate);
+                var xmlTemplate = Templates.XmlTemplate.Replace("%Name%", tableName).Replace("%ShapeType%", shapeType);
+                var table = geodatabase.CreateTable(xmlTemplate);
 
                 foreach (var column in columns)
                 {
-                    var xmlCoulmn = Templates.ColumnTemplate.Replace("%Name%", column.ColumnName);
+                    var xmlColumn = Templates.ColumnTemplate.Replace("%Name%", column.ColumnName);
                     var xmlDocument = new System.Xml.XmlDocument();
-                    xmlDocument.Load(new System.IO.StringReader(xmlCoulmn));
+                    xmlDocument.Load(new System.IO.StringReader(xmlColumn));
                     var xmlNode = xmlDocument.SelectSingleNode("//Type");
                     var type = GetEsriFieldTypeString(column.TypeName);
                     xmlNode.InnerText = type;
@@ -202,14 +202,13 @@ namespace FileGdbApiWrapper
             try
             {
                 var geodatabase = GetGeodatabase();
-                string xmlShapeType = string.Empty;
+                string datasetDefinition = string.Empty;
                 lock (locker)
                 {
-                    xmlShapeType = geodatabase.GetDatasetDefinition(@"\" + tableName, "Feature Class");
+                    datasetDefinition = geodatabase.GetDatasetDefinition(@"\" + tableName, "Feature Class");
                 }
-                var temp = System.Xml.Linq.XElement.Parse(xmlShapeType).Element("ShapeType").Value.Replace("esriGeometry", string.Empty).Replace("Polyline", "Line");
-                var shapeType = (ThinkGeo.MapSuite.Core.WellKnownType)Enum.Parse(typeof(ThinkGeo.MapSuite.Core.WellKnownType), temp);
-                return shapeType;
+                var shapeTypeName = System.Xml.Linq.XElement.Parse(datasetDefinition).Element("ShapeType").Value.Replace("esriGeometry", string.Empty).Replace("Polyline", "Line");
+                return (ThinkGeo.MapSuite.Core.WellKnownType)Enum.Parse(typeof(ThinkGeo.MapSuite.Core.WellKnownType), shapeTypeName);
             }
             catch
             {
@@ -222,15 +221,14 @@ namespace FileGdbApiWrapper
             try
             {
                 var geodatabase = GetGeodatabase();
-                string xmlShapeType = string.Empty;
+                string datasetDefinition = string.Empty;
                 lock (locker)
                 {
-                    xmlShapeType = geodatabase.GetDatasetDefinition(@"\" + tableName, "Feature Class");
+                    datasetDefinition = geodatabase.GetDatasetDefinition(@"\" + tableName, "Feature Class");
                 }
 
-                var srid = System.Xml.Linq.XElement.Parse(xmlShapeType).Element("SpatialReference").Element("WKT").Value;
-                var internalProjString = ThinkGeo.MapSuite.Core.Proj4Projection.ConvertPrjToProj4(srid);
-                return internalProjString;
+                var wkt = System.Xml.Linq.XElement.Parse(datasetDefinition).Element("SpatialReference").Element("WKT").Value;
+                return ThinkGeo.MapSuite.Core.Proj4Projection.ConvertPrjToProj4(wkt);
             }
             catch
             {
@@ -306,14 +304,14 @@ namespace FileGdbApiWrapper
         {
             lock (locker)
             {
-                var boungdingBox = new ThinkGeo.MapSuite.Core.RectangleShape(0, 0, 0, 0);
+                var boundingBox = new ThinkGeo.MapSuite.Core.RectangleShape(0, 0, 0, 0);
                 Table table = GetGeodatatable();
                 if (!(double.IsNaN(table.Extent.xMin) || double.IsNaN(table.Extent.xMax) || double.IsNaN(table.Extent.yMin) || double.IsNaN(table.Extent.yMax)))
                 {
-                    boungdingBox = new ThinkGeo.MapSuite.Core.RectangleShape(table.Extent.xMin, table.Extent.yMax, table.Extent.xMax, table.Extent.yMin);
+                    boundingBox = new ThinkGeo.MapSuite.Core.RectangleShape(table.Extent.xMin, table.Extent.yMax, table.Extent.xMax, table.Extent.yMin);
                 }
 
-                return boungdingBox;
+                return boundingBox;
             }
         }
 
@@ -345,12 +343,12 @@ namespace FileGdbApiWrapper
                 var columnNames = SplitStrings(returningColumnNames, ",");
                 RowCollection rowCollection = table.Search(columnNames, "", RowInstance.Recycle);
                 var features = new Collection<ThinkGeo.MapSuite.Core.Feature>();
-                var geometryClumn = getGeometryClumn(table.FieldInformation);
-                if (geometryClumn != string.Empty)
+                var geometryColumn = GetGeometryColumn(table.FieldInformation);
+                if (geometryColumn != string.Empty)
                 {
                     foreach (var item in rowCollection.Skip(startIndex).Take(takeCount))
                     {
-                        if (!item.IsNull(geometryClumn))
+                        if (!item.IsNull(geometryColumn))
                         {
                             var feature = ConvertRowToFeature(returningColumnNames, item);
                             features.Add(feature);
@@ -370,12 +368,12 @@ namespace FileGdbApiWrapper
                 var columnNames = SplitStrings(returningColumnNames, ",");
                 RowCollection rowCollection = table.Search(columnNames, "", RowInstance.Recycle);
                 var features = new Collection<ThinkGeo.MapSuite.Core.Feature>();
-                var geometryClumn = getGeometryClumn(table.FieldInformation);
-                if (geometryClumn != string.Empty)
+                var geometryColumn = GetGeometryColumn(table.FieldInformation);
+                if (geometryColumn != string.Empty)
                 {
                     foreach (var item in rowCollection)
                     {
-                        if (!item.IsNull(geometryClumn))
+                        if (!item.IsNull(geometryColumn))
                         {
                             var feature = ConvertRowToFeature(returningColumnNames, item);
                             features.Add(feature);
@@ -395,15 +393,14 @@ namespace FileGdbApiWrapper
             lock (locker)
             {
                 Table table = GetGeodatatable();
-                RowCollection rowCollection = null;
-                rowCollection = table.Search(columnNames, "", box, RowInstance.Recycle);
+                RowCollection rowCollection = table.Search(columnNames, "", box, RowInstance.Recycle);
                 var features = new Collection<ThinkGeo.MapSuite.Core.Feature>();
-                var geometryClumn = getGeometryClumn(table.FieldInformation);
-                if (geometryClumn != string.Empty)
+                var geometryColumn = GetGeometryColumn(table.FieldInformation);
+                if (geometryColumn != string.Empty)
                 {
                     foreach (var item in rowCollection)
                     {
-                        if (!item.IsNull(geometryClumn))
+                        if (!item.IsNull(geometryColumn))
                         {
                             var feature = ConvertRowToFeature(returningColumnNames, item);
                             features.Add(feature);
@@ -512,8 +509,7 @@ namespace FileGdbApiWrapper
             lock (locker)
             {
                 var database = GetGeodatabase();
-                RowCollection rowCollection = null;
-                rowCollection = database.ExecuteSQL(sqlStatement);
+                RowCollection rowCollection = database.ExecuteSQL(sqlStatement);
 
                 foreach (var item in rowCollection)
                 {
@@ -540,8 +536,7 @@ namespace FileGdbApiWrapper
             {
                 var rectangleShape = new ThinkGeo.MapSuite.Core.RectangleShape();
                 Table table = GetGeodatatable();
-                RowCollection rowCollection = null;
-                rowCollection = table.Search("*", featureIdColumn + "=" + id, RowInstance.Recycle);
+                RowCollection rowCollection = table.Search("*", featureIdColumn + "=" + id, RowInstance.Recycle);
 
                 foreach (var item in rowCollection)
                 {
@@ -558,8 +553,7 @@ namespace FileGdbApiWrapper
             lock (locker)
             {
                 var table = GetGeodatatable();
-                int result = table.RowCount;
-                return result;
+                return table.RowCount;
             }
         }
 
@@ -569,8 +563,7 @@ namespace FileGdbApiWrapper
             {
                 var wellKnownType = ThinkGeo.MapSuite.Core.WellKnownType.Invalid;
                 Table table = GetGeodatatable();
-                RowCollection rowCollection = null;
-                rowCollection = table.Search("*", "", RowInstance.Recycle);
+                RowCollection rowCollection = table.Search("*", "", RowInstance.Recycle);
 
                 foreach (var item in rowCollection)
                 {
@@ -617,10 +610,8 @@ namespace FileGdbApiWrapper
                 {
                     case FieldType.Blob:
                         var byteArray = row.GetBinary(fieldName);
-                        var buff = byteArray.byteArray;
-                        result = Convert.ToBase64String(buff);
+                        result = Convert.ToBase64String(byteArray.byteArray);
                         byteArray.Dispose();
-                        buff = null;
                         break;
                     case FieldType.Date:
                         result = row.GetDate(fieldName).ToString();
@@ -641,8 +632,7 @@ namespace FileGdbApiWrapper
                         result = row.GetShort(fieldName).ToString();
                         break;
                     case FieldType.Integer:
-                        int tempInt = row.GetInteger(fieldName);
-                        result = tempInt.ToString();
+                        result = row.GetInteger(fieldName).ToString();
                         break;
                     case FieldType.OID:
                         result = row.GetOID().ToString();
@@ -767,8 +757,7 @@ namespace FileGdbApiWrapper
             lock (locker)
             {
                 Table table = GetGeodatatable();
-                RowCollection rowCollection = null;
-                rowCollection = table.Search("*", where, RowInstance.Unique);
+                RowCollection rowCollection = table.Search("*", where, RowInstance.Unique);
                 foreach (var item in rowCollection)
                 {
                     if (shapeBuffer != null) item.SetGeometry(shapeBuffer);
@@ -833,7 +822,7 @@ namespace FileGdbApiWrapper
         public ThinkGeo.MapSuite.Core.Feature ConvertShapeBufferToFeature(ShapeBuffer buffer)
         {
             ThinkGeo.MapSuite.Core.Feature result = null;
-            switch ((GeometryType)buffer.geometryType)
+            switch (buffer.geometryType)
             {
                 case GeometryType.Point:
                     {
@@ -890,17 +879,17 @@ namespace FileGdbApiWrapper
                             int offset = 0;
                             for (int i = 1; i < ringCount; i++)
                             {
-                                int tempCount = BitConverter.ToInt32(buffer.shapeBuffer, 44 + i * 4);
+                                int nextPartStart = BitConverter.ToInt32(buffer.shapeBuffer, 44 + i * 4);
                                 int index = 9 + (i - 1) * 9 + offset * 16;
                                 bytes[index] = 1;
                                 bytes[index + 1] = 2;
-                                Array.Copy(BitConverter.GetBytes(tempCount - offset), 0, bytes, index + 5, 4);
-                                for (int j = 0; j < tempCount - offset; j++)
+                                Array.Copy(BitConverter.GetBytes(nextPartStart - offset), 0, bytes, index + 5, 4);
+                                for (int j = 0; j < nextPartStart - offset; j++)
                                 {
                                     Array.Copy(buffer.shapeBuffer, 44 + ringCount * 4 + offset * 16 + j * 16, bytes, index + 9 + j * 16, 16);
                                 }
 
-                                offset = tempCount;
+                                offset = nextPartStart;
                             }
 
                             var finalCount = pointCount - offset;
@@ -927,24 +916,24 @@ namespace FileGdbApiWrapper
                         bytes[1] = 3;
                         Array.Copy(BitConverter.GetBytes(count), 0, bytes, 5, 4);
                         int start = 44 + count * 4;
-                        int temp = 0;
+                        int partStart = 0;
                         var offset = 9;
                         for (int i = 0; i < count; i++)
                         {
-                            var tempCount = 0;
+                            var ringPointCount = 0;
                             if (i < count - 1)
                             {
-                                var count2 = BitConverter.ToInt32(buffer.shapeBuffer, 44 + (i + 1) * 4);
-                                tempCount = count2 - temp;
-                                temp = count2;
+                                var nextPartStart = BitConverter.ToInt32(buffer.shapeBuffer, 44 + (i + 1) * 4);
+                                ringPointCount = nextPartStart - partStart;
+                                partStart = nextPartStart;
                             }
                             else
                             {
-                                tempCount = pointCount - BitConverter.ToInt32(buffer.shapeBuffer, 44 + i * 4);
+                                ringPointCount = pointCount - BitConverter.ToInt32(buffer.shapeBuffer, 44 + i * 4);
                             }
 
-                            Array.Copy(BitConverter.GetBytes(tempCount), 0, bytes, offset, 4);
-                            for (int j = 0; j < tempCount; j++)
+                            Array.Copy(BitConverter.GetBytes(ringPointCount), 0, bytes, offset, 4);
+                            for (int j = 0; j < ringPointCount; j++)
                             {
                                 var x = BitConverter.ToDouble(buffer.shapeBuffer, start);
                                 start += 8;
@@ -954,7 +943,7 @@ namespace FileGdbApiWrapper
                                 Array.Copy(BitConverter.GetBytes(y), 0, bytes, offset + 4 + j * 16 + 8, 8);
                             }
 
-                            offset += 4 + 16 * tempCount;
+                            offset += 4 + 16 * ringPointCount;
                         }
 
                         result = new ThinkGeo.MapSuite.Core.Feature(bytes);
@@ -1148,7 +1137,7 @@ namespace FileGdbApiWrapper
         public ThinkGeo.MapSuite.Core.Feature ConvertRowToFeature(IEnumerable<string> returningColumnNames, Row row)
         {
             ThinkGeo.MapSuite.Core.Feature result;
-            if (!string.IsNullOrEmpty(getGeometryClumn(row.FieldInformation)))
+            if (!string.IsNullOrEmpty(GetGeometryColumn(row.FieldInformation)))
             {
                 result = ConvertShapeBufferToFeature(row.GetGeometry());
             }
@@ -1298,7 +1287,7 @@ namespace FileGdbApiWrapper
             return field.ToString();
         }
 
-        private string getGeometryClumn(Esri.FileGDB.FieldInfo fieldInfo)
+        private string GetGeometryColumn(Esri.FileGDB.FieldInfo fieldInfo)
         {
             var geometryColumn = string.Empty;
             for (int i = 0; i < fieldInfo.Count; i++)
