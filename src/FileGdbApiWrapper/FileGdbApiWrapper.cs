@@ -822,7 +822,7 @@ namespace FileGdbApiWrapper
         public ThinkGeo.MapSuite.Core.Feature ConvertShapeBufferToFeature(ShapeBuffer buffer)
         {
             ThinkGeo.MapSuite.Core.Feature result = null;
-            switch (buffer.geometryType)
+            switch ((GeometryType)buffer.geometryType)
             {
                 case GeometryType.Point:
                     {
