@@ -182,7 +182,7 @@ namespace MapSuiteFdoExtension
         /// <returns></returns>
         public Collection<string> GetFeatureSchemaNames()
         {
-            Collection<string> NameCollection = new Collection<string>();
+            Collection<string> nameCollection = new Collection<string>();
             IDescribeSchema selectCommand = null;
             try
             {
@@ -191,7 +191,7 @@ namespace MapSuiteFdoExtension
 
                 foreach (FeatureSchema schema in schemaCollection)
                 {
-                    NameCollection.Add(schema.Name);
+                    nameCollection.Add(schema.Name);
                 }
             }
             finally
@@ -199,7 +199,7 @@ namespace MapSuiteFdoExtension
                 if (selectCommand != null)
                     selectCommand.Dispose();
             }
-            return NameCollection;
+            return nameCollection;
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace MapSuiteFdoExtension
         /// <returns></returns>
         public Collection<string> GetFeatureClassNamesBySchema(string schemaName)
         {
-            Collection<string> NameCollection = new Collection<string>();
+            Collection<string> nameCollection = new Collection<string>();
             IDescribeSchema selectCommand = null;
             try
             {
@@ -223,7 +223,7 @@ namespace MapSuiteFdoExtension
                     {
                         foreach (ClassDefinition classDefinition in schema.Classes)
                         {
-                            NameCollection.Add(classDefinition.Name);
+                            nameCollection.Add(classDefinition.Name);
                         }
                         break;
                     }
@@ -234,7 +234,7 @@ namespace MapSuiteFdoExtension
                 if (selectCommand != null)
                     selectCommand.Dispose();
             }
-            return NameCollection;
+            return nameCollection;
         }
 
         /// <summary>
@@ -328,9 +328,7 @@ namespace MapSuiteFdoExtension
                         {
                             DataType dataType = ((DataPropertyDefinition)columns[attributeName]).DataType;
                             string value = GetValue(fdoFeatureReader, attributeName, dataType);
-                            {
-                                newRow[attributeName] = value;
-                            }
+                            newRow[attributeName] = value;
                         }
                     }
                     string idAsProperty = null;
@@ -399,14 +397,13 @@ namespace MapSuiteFdoExtension
                     value = reader.GetDateTime(columnName).ToString();
                     break;
                 case DataType.DataType_Decimal:
-                    double d = reader.GetDouble(columnName);
-                    value = d.ToString();
+                    value = reader.GetDouble(columnName).ToString();
                     break;
                 case DataType.DataType_Double:
                     value = reader.GetDouble(columnName).ToString();
                     break;
                 case DataType.DataType_Int16:
-                    value = (reader.GetInt16(columnName)).ToString();
+                    value = reader.GetInt16(columnName).ToString();
                     break;
                 case DataType.DataType_Int32:
                     value = reader.GetInt32(columnName).ToString();

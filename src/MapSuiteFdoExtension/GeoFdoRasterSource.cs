@@ -121,7 +121,7 @@ namespace MapSuiteFdoExtension
                 if (featureReader.ReadNext())
                 {
                     IRaster raster = featureReader.GetRaster(rasterColumnName);
-                    byte[] bs = raster.Bounds;
+                    byte[] bounds = raster.Bounds;
                     double x1 = 0;
                     double y1 = 0;
                     double xMin = Double.MaxValue;
@@ -130,8 +130,8 @@ namespace MapSuiteFdoExtension
                     double yMax = Double.MinValue;
                     for (int i = 0; i < 5; i++)
                     {
-                        x1 = BitConverter.ToDouble(bs, 16 + i * 16);
-                        y1 = BitConverter.ToDouble(bs, 16 + i * 16 + 8);
+                        x1 = BitConverter.ToDouble(bounds, 16 + i * 16);
+                        y1 = BitConverter.ToDouble(bounds, 16 + i * 16 + 8);
                         xMin = Math.Min(x1, xMin);
                         yMin = Math.Min(y1, yMin);
                         xMax = Math.Max(x1, xMax);
@@ -192,8 +192,8 @@ namespace MapSuiteFdoExtension
                     int originalWidth = GetImageWidth();
                     int originalHeight = GetImageHeight();
 
-                    double xRatioForLevel = (double)returningWidth / (double)overlapWidth;
-                    double yRatioForLevel = (double)returningHeight / (double)overlapHeight;
+                    double xRatioForLevel = (double)returningWidth / overlapWidth;
+                    double yRatioForLevel = (double)returningHeight / overlapHeight;
 
                     IRaster raster = featureReader.GetRaster(rasterColumnName);
                     int XSize = (int)Math.Round(originalWidth * xRatioForLevel);
@@ -225,7 +225,7 @@ namespace MapSuiteFdoExtension
                     IoByteStreamReader reader = (IoByteStreamReader)raster.StreamReader;
                     int tilesInXDirection = ((XSize - 1) / tileWidth) + 1;
                     int rasterTileIndex = tileIndexX + (tileIndexY * tilesInXDirection);
-                    long loc = (long)rasterTileIndex * (long)tileWidth * (long)tileHeight * (long)colorSize;
+                    long loc = (long)rasterTileIndex * tileWidth * tileHeight * colorSize;
                     while (loc > 0)
                     {
                         if (loc > Int32.MaxValue)
@@ -242,29 +242,29 @@ namespace MapSuiteFdoExtension
                     reader.ReadNext(blob, 0, blob.Length);
                     int imageIndex = 0;
 
-                    int bs = tileWidth * colorSize;
-                    int dw = returningWidth * colorSize;
+                    int tileRowBytes = tileWidth * colorSize;
+                    int returningRowBytes = returningWidth * colorSize;
 
                     Rectangle rectangle = new Rectangle(0, 0, returningWidth, returningHeight);                            
                     BitmapData data = bitmap.LockBits(rectangle, ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                    int pad = data.Stride;
-                    byte[] bitmapBlob = new byte[pad * returningHeight];
+                    int stride = data.Stride;
+                    byte[] bitmapBlob = new byte[stride * returningHeight];
                     if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_RGB)
                     {
                         for (int j = 0; j < returningHeight; j++)
                         {
                             int indexBitmap = imageIndex;
-                            int indexBs = x * colorSize + ((y + j) * bs);
-                            for (int i = 0; i < dw; i += colorSize)
+                            int indexBlob = x * colorSize + ((y + j) * tileRowBytes);
+                            for (int i = 0; i < returningRowBytes; i += colorSize)
                             {
-                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
-                                bitmapBlob[indexBitmap++] = blob[indexBs  + i];
+                                if (IsOutsideTile(x * colorSize + i, y + j, tileRowBytes, tileHeight)) { indexBitmap += 4; continue; }
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i + 2];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i + 1];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob  + i];
                                 bitmapBlob[indexBitmap++] = 255;
 
                             }
-                            imageIndex += pad;
+                            imageIndex += stride;
                         }
                     }
                     else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_Classified)
@@ -274,19 +274,19 @@ namespace MapSuiteFdoExtension
                         for (int j = 0; j < returningHeight; j++)
                         {
                             int indexBitmap = imageIndex;
-                            int indexBs = x * colorSize + ((y + j) * bs);
-                            for (int i = 0; i < dw; i += colorSize)
+                            int indexBlob = x * colorSize + ((y + j) * tileRowBytes);
+                            for (int i = 0; i < returningRowBytes; i += colorSize)
                             {
-                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
-                                if (((blob[indexBs + i] * 4) + 3) < colors.Length)
+                                if (IsOutsideTile(x * colorSize + i, y + j, tileRowBytes, tileHeight)) { indexBitmap += 4; continue; }
+                                if (((blob[indexBlob + i] * 4) + 3) < colors.Length)
                                 {
-                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 2];
-                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 1];
-                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4];
-                                    bitmapBlob[indexBitmap++] = colors[blob[indexBs + i] * 4 + 3];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBlob + i] * 4 + 2];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBlob + i] * 4 + 1];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBlob + i] * 4];
+                                    bitmapBlob[indexBitmap++] = colors[blob[indexBlob + i] * 4 + 3];
                                 }
                             }
-                            imageIndex += pad;
+                            imageIndex += stride;
                         }
                     }
                     else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_RGBA)
@@ -294,16 +294,16 @@ namespace MapSuiteFdoExtension
                         for (int j = 0; j < returningHeight; j++)
                         {
                             int indexBitmap = imageIndex;
-                            int indexBs = x * colorSize + ((y + j) * bs);
-                            for (int i = 0; i < dw; i += colorSize)
+                            int indexBlob = x * colorSize + ((y + j) * tileRowBytes);
+                            for (int i = 0; i < returningRowBytes; i += colorSize)
                             {
-                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 2];
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 1];
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i + 3];
+                                if (IsOutsideTile(x * colorSize + i, y + j, tileRowBytes, tileHeight)) { indexBitmap += 4; continue; }
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i + 2];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i + 1];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i + 3];
                             }
-                            imageIndex += pad;
+                            imageIndex += stride;
                         }
                     }
                     else if (raster.DataModel.DataModelType == RasterDataModelType.RasterDataModelType_GrayscaleGreenBandOnly)
@@ -311,16 +311,16 @@ namespace MapSuiteFdoExtension
                         for (int j = 0; j < returningHeight; j++)
                         {
                             int indexBitmap = imageIndex;
-                            int indexBs = x * colorSize + ((y + j) * bs);
-                            for (int i = 0; i < dw; i += colorSize)
+                            int indexBlob = x * colorSize + ((y + j) * tileRowBytes);
+                            for (int i = 0; i < returningRowBytes; i += colorSize)
                             {
-                                if (IsOutsideTile(x * colorSize + i, y + j, bs, tileHeight)) { indexBitmap += 4; continue; }
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
-                                bitmapBlob[indexBitmap++] = blob[indexBs + i];
+                                if (IsOutsideTile(x * colorSize + i, y + j, tileRowBytes, tileHeight)) { indexBitmap += 4; continue; }
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i];
+                                bitmapBlob[indexBitmap++] = blob[indexBlob + i];
                                 bitmapBlob[indexBitmap++] = 255;
                             }
-                            imageIndex += pad;
+                            imageIndex += stride;
                         }
                     }
                     Marshal.Copy(bitmapBlob, 0, data.Scan0, bitmapBlob.Length);
