@@ -150,15 +150,15 @@ namespace FileGdbApiWrapper
         {
             lock (locker)
             {
-                var tempPath = "temp_";
+                var tempPrefix = "temp_";
                 var dbName = System.IO.Path.GetFileName(pathName);
-                var newPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pathName), tempPath + dbName);
+                var newPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pathName), tempPrefix + dbName);
                 Geodatabase newDatabase = null;
                 try
                 {
                     System.IO.Directory.CreateDirectory(newPath);
-                    var tempdb = new System.IO.DirectoryInfo(pathName);
-                    foreach (var fileInfo in tempdb.GetFiles())
+                    var databaseDirectory = new System.IO.DirectoryInfo(pathName);
+                    foreach (var fileInfo in databaseDirectory.GetFiles())
                     {
                         System.IO.File.Copy(fileInfo.FullName, System.IO.Path.Combine(newPath, fileInfo.Name));
                     }
