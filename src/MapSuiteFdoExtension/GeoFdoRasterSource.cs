@@ -94,7 +94,6 @@ namespace MapSuiteFdoExtension
                 if (featureSchemaName == null)
                 {
                     featureSchemaName = schemas[0].Name;
-                    featureClassName = featureClassName ?? schemas[0].Classes[0].Name;
                 }
                 if (featureClassName == null)
                 {
